@@ -208,9 +208,7 @@ namespace SkidHubSetup
 
         void SetProgress(double p)
         {
-            // Because p is capped at 0.99, the final SetProgress(1.0) also draws 99 % of the
-            // width.
-            p = Math.Max(shown, Math.Min(0.99, p));   // never runs backwards; stays under 100 %
+            p = Math.Max(shown, Math.Min(1.0, p));   // never runs backwards; never past 100 %
             shown = p;
             double w = bar.ActualWidth;
             // Before layout, ActualWidth is 0, so a 360 px bar is assumed; at p = 0.5 that
@@ -324,11 +322,13 @@ namespace SkidHubSetup
                 SetProgress(1.0);
                 await Task.Delay(350);
                 // The registry is read again, so Launch starts the exe from where the installer
-                // really put it.
-                installed = FindInstalled();
-                if (installed != null && !string.IsNullOrEmpty(installed.Location))
-                    targetDir = installed.Location;
+                // really put it. ShowDone still sees the entry found before, to tell an install
+                // from an update.
+                var found = FindInstalled();
+                if (found != null && !string.IsNullOrEmpty(found.Location))
+                    targetDir = found.Location;
                 ShowDone();
+                installed = found;
             }
             catch (Exception ex)
             {
