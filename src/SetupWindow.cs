@@ -93,8 +93,8 @@ namespace SkidHubSetup
             if (shot >= 0 && shot + 1 < args.Length)
             {
                 string file = args[shot + 1];
-                string state = Array.IndexOf(args, "--state") >= 0
-                    ? args[Array.IndexOf(args, "--state") + 1] : "";
+                int st = Array.IndexOf(args, "--state");
+                string state = st >= 0 && st + 1 < args.Length ? args[st + 1] : "";
                 w.ContentRendered += (s, e) =>
                 {
                     if (state == "update")
@@ -310,6 +310,7 @@ namespace SkidHubSetup
                 }
 
                 int code = p.ExitCode;
+                p.Dispose();
                 // A leftover temp file must not turn a finished install into an error.
                 try { File.Delete(inner); } catch { }
 
@@ -348,7 +349,7 @@ namespace SkidHubSetup
                 {
                     UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(exe),
-                });
+                })?.Dispose();
             }
             catch { }
             w.Close();
