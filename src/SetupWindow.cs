@@ -289,8 +289,8 @@ namespace SkidHubSetup
 
                 // The target folder is passed only for a fresh install; an update lets the
                 // installer keep the existing location.
-                string target = "/S" + (installed == null ? " /D=" + targetDir : "");
-                var psi = new ProcessStartInfo(inner, target)
+                string arguments = "/S" + (installed == null ? " /D=" + targetDir : "");
+                var psi = new ProcessStartInfo(inner, arguments)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
